@@ -63,7 +63,7 @@ public sealed class ApiClient
         return ParseForm(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement);
     }
 
-    public async Task<FormDoc> SaveAsync(string id, string title, string description, List<FieldDto> fields, bool? published)
+    public async Task<FormDoc> SaveAsync(string id, string title, string description, List<FieldDto> fields, bool? published = null)
     {
         using var c = H();
         var arr = new JsonArray();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -56,6 +57,9 @@ public partial class App : Application
             // If sign-in is cancelled, the app stops before any main window exists.
             if (ok2 != true) { Shutdown(); return; }
         }
+        // Shutdown is explicit while the sign-in dialog is the only window; from here on the app
+        // ends with its last window.
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         new MainWindow().Show();
     }
 }

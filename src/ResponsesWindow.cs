@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ApiClient;
+using static FenvoTor.ApiClient;
 using Microsoft.Win32;
 
 namespace FenvoTor;
