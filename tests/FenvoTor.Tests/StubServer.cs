@@ -22,14 +22,12 @@ public sealed class StubServer : IAsyncLifetime
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         Base = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
         l.Stop();
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("dotnet");
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "FormsServer.dll"), "--urls", Base, "--Logging:LogLevel:Default=Warning",
                                   "--Account:Email=" + Email, "--Account:Password=secret", "--Account:Name=" + Name, "--Account:Plan=" + Plan,
                                   "--Update:Version=" + Version, "--Update:Notes=" + Notes })
             psi.ArgumentList.Add(a);
         _proc = Process.Start(psi)!;
-        _proc.OutputDataReceived += (_, _) => { }; _proc.BeginOutputReadLine();
-        _proc.ErrorDataReceived += (_, _) => { }; _proc.BeginErrorReadLine();
         Environment.SetEnvironmentVariable("FINITEOFFICE_API", Base + "/");
         using var c = new HttpClient { BaseAddress = new Uri(Base + "/") };
         for (var i = 0; ; i++)
