@@ -60,6 +60,7 @@ public sealed class ApiClient
     {
         using var c = H();
         var r = await c.PostAsJsonAsync("api/forms", new { title });
+        r.EnsureSuccessStatusCode();
         return ParseForm(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement);
     }
 
@@ -77,13 +78,14 @@ public sealed class ApiClient
         // false.
         if (published.HasValue) body["published"] = published.Value;
         var r = await c.PutAsync("api/forms/" + id, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"));
+        r.EnsureSuccessStatusCode();
         return ParseForm(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement);
     }
 
     public async Task DeleteAsync(string id)
     {
         using var c = H();
-        await c.DeleteAsync("api/forms/" + id);
+        (await c.DeleteAsync("api/forms/" + id)).EnsureSuccessStatusCode();
     }
 
     /// <summary>Returns responses as rows: list of (submittedAt, answers dictionary keyed by field id).</summary>

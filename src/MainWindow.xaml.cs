@@ -54,7 +54,8 @@ public partial class MainWindow : Window
     {
         if (FormList.SelectedItem is not FormMeta meta) return;
         // Loads the full document and replaces whatever is in the editor, including unsaved edits.
-        _current = await _api.GetAsync(meta.id);
+        try { _current = await _api.GetAsync(meta.id); }
+        catch (Exception ex) { MessageBox.Show("Couldn't open the form: " + ex.Message); return; }
         EmptyHint.Visibility = Visibility.Collapsed;
         EditorScroll.Visibility = Visibility.Visible;
         TitleBox.Text = _current.title;
@@ -93,8 +94,12 @@ public partial class MainWindow : Window
 
     private async void OnNew(object sender, RoutedEventArgs e)
     {
-        var doc = await _api.CreateAsync("Untitled form");
-        await Refresh(doc.id);
+        try
+        {
+            var doc = await _api.CreateAsync("Untitled form");
+            await Refresh(doc.id);
+        }
+        catch (Exception ex) { MessageBox.Show("Couldn't create the form: " + ex.Message); }
     }
 
     private async void OnAddField(object sender, RoutedEventArgs e)
@@ -110,8 +115,8 @@ public partial class MainWindow : Window
     {
         if (_current == null) return;
         SavedHint.Text = "Saving…";
-        var doc = await _api.SaveAsync(_current.id, TitleBox.Text, DescBox.Text, CollectFields());
-        _current = doc;
+        try { _current = await _api.SaveAsync(_current.id, TitleBox.Text, DescBox.Text, CollectFields()); }
+        catch (Exception ex) { SavedHint.Text = ""; MessageBox.Show("Couldn't save: " + ex.Message); return; }
         SavedHint.Text = "Saved";
         await Refresh(_current.id);
     }
@@ -121,7 +126,8 @@ public partial class MainWindow : Window
         if (_current == null) return;
         // Toggling publish also saves the current editor contents. The new state is the opposite
         // of the last loaded document's flag.
-        _current = await _api.SaveAsync(_current.id, TitleBox.Text, DescBox.Text, CollectFields(), !_current.published);
+        try { _current = await _api.SaveAsync(_current.id, TitleBox.Text, DescBox.Text, CollectFields(), !_current.published); }
+        catch (Exception ex) { MessageBox.Show("Couldn't save: " + ex.Message); return; }
         RenderStatus();
         await Refresh(_current.id);
     }
@@ -131,11 +137,16 @@ public partial class MainWindow : Window
         if (_current == null) return;
         SavedHint.Text = "Duplicating…";
         var title = _current.title + " (copy)";
-        var doc = await _api.CreateAsync(title);
-        // The copy takes the editor's current fields, including unsaved ones and their existing
-        // ids. It is always saved unpublished, and its title comes from the last loaded title, not
-        // TitleBox.
-        doc = await _api.SaveAsync(doc.id, title, _current.description, CollectFields(), false);
+        FormDoc doc;
+        try
+        {
+            doc = await _api.CreateAsync(title);
+            // The copy takes the editor's current fields, including unsaved ones and their existing
+            // ids. It is always saved unpublished, and its title comes from the last loaded title, not
+            // TitleBox.
+            doc = await _api.SaveAsync(doc.id, title, _current.description, CollectFields(), false);
+        }
+        catch (Exception ex) { SavedHint.Text = ""; MessageBox.Show("Couldn't duplicate: " + ex.Message); return; }
         SavedHint.Text = "Duplicated";
         await Refresh(doc.id);
     }
@@ -144,7 +155,8 @@ public partial class MainWindow : Window
     {
         if (_current == null) return;
         if (MessageBox.Show("Delete this form and its responses?", "FenvoTor", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-        await _api.DeleteAsync(_current.id);
+        try { await _api.DeleteAsync(_current.id); }
+        catch (Exception ex) { MessageBox.Show("Couldn't delete the form: " + ex.Message); return; }
         // Cleared before the refresh so that the deleted form is no longer the editor's target.
         _current = null;
         EditorScroll.Visibility = Visibility.Collapsed;
@@ -170,8 +182,13 @@ public partial class MainWindow : Window
     private async void OnResponses(object sender, RoutedEventArgs e)
     {
         if (_current == null) return;
-        var (count, rows) = await _api.ResponsesAsync(_current.id);
-        var win = new ResponsesWindow(_current, count, rows) { Owner = this };
+        ResponsesWindow win;
+        try
+        {
+            var (count, rows) = await _api.ResponsesAsync(_current.id);
+            win = new ResponsesWindow(_current, count, rows) { Owner = this };
+        }
+        catch (Exception ex) { MessageBox.Show("Couldn't load responses: " + ex.Message); return; }
         win.ShowDialog();
     }
 

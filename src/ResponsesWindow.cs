@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using static FenvoTor.ApiClient;
 using Microsoft.Win32;
@@ -80,6 +81,13 @@ public class ResponsesWindow : Window
             CanUserAddRows = false,
             HeadersVisibility = DataGridHeadersVisibility.Column,
         };
+        // A label with a dot, slash or bracket is no binding path, so each column binds through its
+        // DataTable column's descriptor and sorts by the column name.
+        grid.AutoGeneratingColumn += (_, e) =>
+        {
+            ((DataGridBoundColumn)e.Column).Binding = new Binding { Path = new PropertyPath("(0)", e.PropertyDescriptor) };
+            e.Column.SortMemberPath = e.PropertyName;
+        };
         root.Children.Add(grid);
 
         Content = root;
@@ -106,7 +114,8 @@ public class ResponsesWindow : Window
         sb.AppendLine(string.Join(",", Enumerable.Range(0, _dt.Columns.Count).Select(i => Esc(_dt.Columns[i].ColumnName))));
         foreach (DataRow row in _dt.Rows)
             sb.AppendLine(string.Join(",", row.ItemArray.Select(v => Esc(v?.ToString() ?? ""))));
-        File.WriteAllText(dlg.FileName, sb.ToString());
+        try { File.WriteAllText(dlg.FileName, sb.ToString()); }
+        catch (Exception ex) { MessageBox.Show("Couldn't save the file: " + ex.Message); }
     }
 
     /// <summary>

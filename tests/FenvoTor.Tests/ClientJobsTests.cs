@@ -25,6 +25,10 @@ public sealed class ClientJobsTests(StubServer stub) : IClassFixture<StubServer>
         Assert.Contains(new FormMeta(doc.id, "Feedback", false, 0), await _api.ListAsync());
         var got = await _api.GetAsync(doc.id);
         Assert.Equal(("Feedback", false, 0), (got.title, got.published, got.responses));
+        var token = App.Token;
+        App.Token = "unknown";
+        try { await Assert.ThrowsAsync<HttpRequestException>(() => _api.CreateAsync("Refused")); }
+        finally { App.Token = token; }
     }
 
     [Fact]
@@ -42,6 +46,7 @@ public sealed class ClientJobsTests(StubServer stub) : IClassFixture<StubServer>
         var f = Assert.Single(got.fields);
         Assert.Equal(("c1", "choice", "Colour", true), (f.id, f.type, f.label, f.required));
         Assert.Equal(["Red", "Blue"], f.options);
+        await Assert.ThrowsAsync<HttpRequestException>(() => _api.SaveAsync("missing", "Poll", "", fields));
     }
 
     [Fact]
