@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace FenvoTor;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
 using System.Windows.Media;
-using FenvoTor;
 using static FenvoTor.ApiClient;
 
 namespace FenvoTor;
