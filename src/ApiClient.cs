@@ -13,7 +13,7 @@ public sealed class ApiClient
     /// Every caller disposes what this returns, so each call must hand over a client that nothing
     /// else still uses.
     /// </summary>
-    private HttpClient H() => App.Http();
+    private HttpClient Http() => App.Http();
 
     /// <summary>Identity check + plan.</summary>
     public sealed record MeInfo(string? name, string? email, string? plan);
@@ -23,7 +23,7 @@ public sealed class ApiClient
         // of throwing.
         try
         {
-            using var c = H();
+            using var c = Http();
             var json = JsonDocument.Parse(await c.GetStringAsync("api/me")).RootElement;
             // A default JsonElement has ValueKind Undefined, which is why the next lines check for
             // Object before reading name or email.
@@ -39,7 +39,7 @@ public sealed class ApiClient
     public sealed record FormMeta(string id, string title, bool published, int responses);
     public async Task<List<FormMeta>> ListAsync()
     {
-        using var c = H();
+        using var c = Http();
         var arr = JsonDocument.Parse(await c.GetStringAsync("api/forms")).RootElement.GetProperty("forms");
         var list = new List<FormMeta>();
         foreach (var f in arr.EnumerateArray())
@@ -52,13 +52,13 @@ public sealed class ApiClient
 
     public async Task<FormDoc> GetAsync(string id)
     {
-        using var c = H();
+        using var c = Http();
         return ParseForm(JsonDocument.Parse(await c.GetStringAsync("api/forms/" + id)).RootElement);
     }
 
     public async Task<FormDoc> CreateAsync(string title)
     {
-        using var c = H();
+        using var c = Http();
         var r = await c.PostAsJsonAsync("api/forms", new { title });
         r.EnsureSuccessStatusCode();
         return ParseForm(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement);
@@ -66,7 +66,7 @@ public sealed class ApiClient
 
     public async Task<FormDoc> SaveAsync(string id, string title, string description, List<FieldDto> fields, bool? published = null)
     {
-        using var c = H();
+        using var c = Http();
         var arr = new JsonArray();
         foreach (var f in fields)
         {
@@ -84,14 +84,14 @@ public sealed class ApiClient
 
     public async Task DeleteAsync(string id)
     {
-        using var c = H();
+        using var c = Http();
         (await c.DeleteAsync("api/forms/" + id)).EnsureSuccessStatusCode();
     }
 
     /// <summary>Returns responses as rows: list of (submittedAt, answers dictionary keyed by field id).</summary>
     public async Task<(int total, List<(string at, Dictionary<string, string> answers)> rows)> ResponsesAsync(string id)
     {
-        using var c = H();
+        using var c = Http();
         var json = JsonDocument.Parse(await c.GetStringAsync($"api/forms/{id}/responses")).RootElement;
         var rows = new List<(string, Dictionary<string, string>)>();
         foreach (var r in json.GetProperty("responses").EnumerateArray())
@@ -114,7 +114,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var c = H();
+            using var c = Http();
             var json = JsonDocument.Parse(await c.GetStringAsync("api/updates?client=wpf&app=forms")).RootElement;
             // A missing version throws inside the try, so the result is null.
             return new UpdateManifest(json.GetProperty("version").GetString()!, Str(json, "notes", ""));

@@ -87,7 +87,7 @@ public partial class MainWindow : Window
     /// </summary>
     private List<FieldDto> CollectFields() => _fields.Select(f => new FieldDto(
         f.Id, f.Type, f.Label, f.Required,
-        FieldVM.Choicey(f.Type) ? f.OptionsText.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToList() : new())).ToList();
+        FieldVM.HasOptions(f.Type) ? f.OptionsText.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToList() : new())).ToList();
 
     // ── actions ──────────────────────────────────────────────────
 
@@ -253,8 +253,8 @@ public class FieldVM : System.ComponentModel.INotifyPropertyChanged
         new("email", "Email"), new("date", "Date"), new("rating", "Rating"),
     };
 
-    public Visibility OptionsVisible => Choicey(_type) ? Visibility.Visible : Visibility.Collapsed;
-    public static bool Choicey(string t) => t is "choice" or "checkbox" or "dropdown";
+    public Visibility OptionsVisible => HasOptions(_type) ? Visibility.Visible : Visibility.Collapsed;
+    public static bool HasOptions(string t) => t is "choice" or "checkbox" or "dropdown";
 
     /// <summary>
     /// Options are joined with "\n", the inverse of the split in CollectFields.
