@@ -50,10 +50,8 @@ public partial class App : Application
         if (!ok)
         {
             ClearToken();
-            var login = new LoginWindow();
-            bool? ok2 = login.ShowDialog();
             // If sign-in is cancelled, the app stops before any main window exists.
-            if (ok2 != true) { Shutdown(); return; }
+            if (new LoginWindow().ShowDialog() != true) { Shutdown(); return; }
         }
         // Shutdown is explicit while the sign-in dialog is the only window; from here on the app
         // ends with its last window.

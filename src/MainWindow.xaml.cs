@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { MessageBox.Show("Couldn't create the form: " + ex.Message); }
     }
 
-    private async void OnAddField(object sender, RoutedEventArgs e)
+    private void OnAddField(object sender, RoutedEventArgs e)
         => _fields.Add(new FieldVM { Id = Guid.NewGuid().ToString("N")[..7], Type = "short_text", Label = "", OptionsText = "" });
 
     private void OnRemoveField(object sender, RoutedEventArgs e)
