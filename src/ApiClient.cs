@@ -115,7 +115,7 @@ public sealed class ApiClient
         try
         {
             using var c = Http();
-            var json = JsonDocument.Parse(await c.GetStringAsync("api/updates?client=wpf&app=forms")).RootElement;
+            var json = JsonDocument.Parse(await c.GetStringAsync($"api/updates?client=wpf&app={App.AppSlug}")).RootElement;
             // A missing version throws inside the try, so the result is null.
             return new UpdateManifest(json.GetProperty("version").GetString()!, Str(json, "notes", ""));
         }

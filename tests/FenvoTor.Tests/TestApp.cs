@@ -2,9 +2,10 @@ using System.Net.Http.Headers;
 
 namespace FenvoTor;
 
-/// <summary>The one member of the WPF App that ApiClient calls, made as App.Http makes it.</summary>
+/// <summary>The members of the WPF App that ApiClient uses, with Http made as App.Http makes it.</summary>
 public static class App
 {
+    public const string AppSlug = "forms";
     public static string? Token;
 
     public static HttpClient Http()
